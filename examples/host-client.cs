@@ -4,10 +4,12 @@
 //   dotnet run examples/host-client.cs -- <host executable> pages <pdf>
 //   ... thumbnail <pdf> <page> <maxWidth> <maxHeight> <out.png>
 //   ... render <pdf> <page> <dpi> <out.png>
+//   ... barcode <png> | ocr <png> <flags: 1 English, 2 Japanese>
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text;
+using PdfHandler.Infrastructure.Capture;
 using PdfHandler.Infrastructure.Helpers;
 using PdfHandler.Infrastructure.RenderHost;
 
@@ -30,6 +32,12 @@ switch (args[1])
     case "render":
         RenderProtocol.WriteRequest(requests, RenderOp.FullPage, args[2], int.Parse(args[3]), int.Parse(args[4]), 0);
         pngPath = args[5];
+        break;
+    case "barcode":
+        CaptureProtocol.WriteRequest(requests, CaptureOp.Barcode, File.ReadAllBytes(args[2]), 0);
+        break;
+    case "ocr":
+        CaptureProtocol.WriteRequest(requests, CaptureOp.Ocr, File.ReadAllBytes(args[2]), int.Parse(args[3]));
         break;
     default:
         Console.Error.WriteLine($"unknown op {args[1]}");

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using PdfHandler.Infrastructure.Helpers;
 
-// Each test starts hosts that inherit pipe handles; run one at a time so no host holds another's pipe.
+// Hosts inherit the pipe handles open at their start: one test at a time, so none holds another's.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PdfHandler.Tests;
@@ -16,30 +16,24 @@ internal sealed class HostProcess : IDisposable
 
     public HostProcess(string executable, string? parentPid = null)
     {
-        Process = Process.Start(executable, [Requests.GetClientHandleAsString(), Responses.GetClientHandleAsString(), parentPid ?? $"{Environment.ProcessId}"])!;
+        Process = Process.Start(executable, [Requests.GetClientHandleAsString(), Responses.GetClientHandleAsString(), parentPid ?? $"{Environment.ProcessId}"]);
         Requests.DisposeLocalCopyOfClientHandle();
         Responses.DisposeLocalCopyOfClientHandle();
     }
 
-    /// The built host's executable, e.g. src/PdfHandler.RenderHost/bin/Debug/net10.0/PdfHandler.RenderHost.
+    /// The built host beside this build, e.g. src/PdfHandler.RenderHost/bin/Debug/net10.0/PdfHandler.RenderHost.
     public static string Executable(string project) => Path.Combine(
         AppContext.BaseDirectory.Replace(Path.Combine("tests", "PdfHandler.Tests"), Path.Combine("src", project)), project);
 
     public (int Status, byte[] Payload) ReadResponse() => PipeFraming.ReadResponse(Responses);
 
-    public bool Exited(out int exitCode)
-    {
-        var exited = Process.WaitForExit(15_000);
-        exitCode = exited ? Process.ExitCode : -1;
-        return exited;
-    }
+    public bool Ended() => Process.WaitForExit(15_000);
 
     public void Dispose()
     {
         Requests.Dispose();
         Responses.Dispose();
-        if (!Process.WaitForExit(15_000))
+        if (!Ended())
             Process.Kill();
-        Process.Dispose();
     }
 }

@@ -2,31 +2,32 @@ using System.Diagnostics;
 
 namespace PdfHandler.Tests;
 
-/// Start rules that both hosts share.
 public class HostStartTests
 {
     [Theory]
     [InlineData("PdfHandler.RenderHost")]
+    [InlineData("PdfHandler.CaptureHost")]
     public void StartsAndEndsAsTheViewerExpects(string project)
     {
-        using (var missing = Process.Start(HostProcess.Executable(project), ["0", "1"]))
+        var executable = HostProcess.Executable(project);
+        using (var missing = Process.Start(executable, ["0", "1"]))
         {
             missing.WaitForExit();
             Assert.Equal(2, missing.ExitCode);
         }
 
-        using (var host = new HostProcess(HostProcess.Executable(project)))
+        using (var host = new HostProcess(executable))
         {
             host.Requests.Dispose();
-            Assert.True(host.Exited(out var exitCode));
-            Assert.Equal(0, exitCode);
+            Assert.True(host.Ended());
+            Assert.Equal(0, host.Process.ExitCode);
         }
 
         using var parent = Process.Start("sleep", "60");
-        using var orphan = new HostProcess(HostProcess.Executable(project), $"{parent.Id}");
+        using var orphan = new HostProcess(executable, $"{parent.Id}");
         Thread.Sleep(1000);
         Assert.False(orphan.Process.HasExited);
         parent.Kill();
-        Assert.True(orphan.Exited(out _));
+        Assert.True(orphan.Ended());
     }
 }

@@ -11,53 +11,42 @@ public class RenderHostTests : IDisposable
 
     public void Dispose() => host.Dispose();
 
-    private (int Status, byte[] Payload) Request(RenderOp op, string filePath, int pageNumber = 1, int arg1 = 0, int arg2 = 0)
+    private (int Status, byte[] Payload) Request(RenderOp op, string filePath, int pageNumber, int arg1 = 0, int arg2 = 0)
     {
         RenderProtocol.WriteRequest(host.Requests, op, filePath, pageNumber, arg1, arg2);
         return host.ReadResponse();
     }
 
-    /// Width and height from a PNG's IHDR chunk.
-    internal static (int, int) PngSize(byte[] png) =>
-        (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
+    /// Status, then width and height from the PNG's IHDR chunk.
+    private (int, int, int) RenderPng(RenderOp op, int arg1, int arg2 = 0)
+    {
+        var (status, png) = Request(op, Pdf, 2, arg1, arg2);
+        return (status, BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
+    }
 
     [Fact]
     public void PageCountOfTwoPagePdfIsTwo()
     {
-        var (status, payload) = Request(RenderOp.PageCount, Pdf);
-        Assert.Equal(0, status);
-        Assert.Equal(2, BinaryPrimitives.ReadInt32LittleEndian(payload));
+        var (status, payload) = Request(RenderOp.PageCount, Pdf, 0);
+        Assert.Equal((0, 2), (status, BinaryPrimitives.ReadInt32LittleEndian(payload)));
     }
 
     [Fact]
-    public void ThumbnailFitsTheBoxWithItsAspectRatio()
-    {
-        var (status, png) = Request(RenderOp.Thumbnail, Pdf, 2, 200, 200);
-        Assert.Equal(0, status);
-        var (width, height) = PngSize(png);
-        Assert.Equal(200, height);
-        Assert.InRange(width, 154, 156);
-    }
+    public void ThumbnailFitsTheBoxWithItsAspectRatio() => Assert.Equal((0, 154, 200), RenderPng(RenderOp.Thumbnail, 200, 200));
 
     [Fact]
-    public void FullPageRendersAtTheDpi()
-    {
-        var (status, png) = Request(RenderOp.FullPage, Pdf, 1, 144);
-        Assert.Equal(0, status);
-        Assert.Equal((1224, 1584), PngSize(png));
-    }
+    public void FullPageRendersAtTheDpi() => Assert.Equal((0, 1224, 1584), RenderPng(RenderOp.FullPage, 144));
 
     [Fact]
     public void FailuresAreAnsweredAndTheHostGoesOn()
     {
-        var (status, payload) = Request(RenderOp.PageCount, "missing.pdf");
+        var (status, payload) = Request(RenderOp.PageCount, "missing.pdf", 0);
         Assert.Equal(1, status);
         Assert.StartsWith("FileNotFoundException: ", Encoding.UTF8.GetString(payload));
 
-        (status, payload) = Request((RenderOp)9, Pdf);
-        Assert.Equal(1, status);
-        Assert.Equal("NotSupportedException: unknown op 9", Encoding.UTF8.GetString(payload));
+        (status, payload) = Request((RenderOp)9, Pdf, 1);
+        Assert.Equal((1, "NotSupportedException: unknown op 9"), (status, Encoding.UTF8.GetString(payload)));
 
-        Assert.Equal(0, Request(RenderOp.PageCount, Pdf).Status);
+        Assert.Equal(0, Request(RenderOp.PageCount, Pdf, 0).Status);
     }
 }

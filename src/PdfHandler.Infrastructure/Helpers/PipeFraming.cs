@@ -1,17 +1,14 @@
-using System.Text;
-
 namespace PdfHandler.Infrastructure.Helpers;
 
 /// Little-endian Int32 framing shared by the render and capture pipe protocols.
 public static class PipeFraming
 {
-    /// Reads one frame through <paramref name="read"/>; false when the stream ends before a whole
-    /// frame (the other end closed its pipe).
+    /// Reads one frame; false when the stream ends before a whole frame (the other end closed).
     public static bool TryRead<T>(Stream stream, Func<BinaryReader, T> read, out T frame)
     {
         try
         {
-            frame = read(new BinaryReader(stream, Encoding.UTF8, leaveOpen: true));
+            frame = read(new BinaryReader(stream));
             return true;
         }
         catch (EndOfStreamException)
@@ -21,7 +18,7 @@ public static class PipeFraming
         }
     }
 
-    /// Reads an Int32 length, then exactly that many bytes.
+    /// An Int32 length, then exactly that many bytes.
     public static byte[] ReadBlock(BinaryReader reader)
     {
         var block = new byte[reader.ReadInt32()];
@@ -29,12 +26,9 @@ public static class PipeFraming
         return block;
     }
 
-    /// Writes one frame through <paramref name="write"/> and flushes it.
     public static void Write(Stream stream, Action<BinaryWriter> write)
     {
-        var frame = new MemoryStream();
-        write(new BinaryWriter(frame, Encoding.UTF8));
-        stream.Write(frame.GetBuffer(), 0, (int)frame.Length);
+        write(new BinaryWriter(stream));
         stream.Flush();
     }
 
@@ -44,13 +38,14 @@ public static class PipeFraming
         writer.Write(block);
     }
 
-    /// Response frame of both hosts: Int32 status, Int32 payload length, the payload.
+    /// The response of both hosts: Int32 status, then the payload as a block.
     public static void WriteResponse(Stream stream, int status, byte[] payload) =>
         Write(stream, w => { w.Write(status); WriteBlock(w, payload); });
 
     /// The parent's side of <see cref="WriteResponse"/>.
-    public static (int Status, byte[] Payload) ReadResponse(Stream stream) =>
-        TryRead(stream, r => (r.ReadInt32(), ReadBlock(r)), out var response)
-            ? response
-            : throw new EndOfStreamException("the host closed its pipe");
+    public static (int Status, byte[] Payload) ReadResponse(Stream stream)
+    {
+        var reader = new BinaryReader(stream);
+        return (reader.ReadInt32(), ReadBlock(reader));
+    }
 }

@@ -4,8 +4,7 @@ using PdfHandler.Infrastructure.Helpers;
 
 namespace PdfHandler.Infrastructure.RenderHost;
 
-/// Render host frames. Request: Int32 op, Int32 path length, UTF-8 path, Int32 pageNumber,
-/// Int32 arg1, Int32 arg2. Response: see <see cref="PipeFraming.WriteResponse"/>.
+/// Request: Int32 op, the UTF-8 path as a block, Int32 pageNumber, arg1, arg2.
 public static class RenderProtocol
 {
     public static bool TryReadRequest(Stream stream, out RenderOp op, out string filePath, out int pageNumber, out int arg1, out int arg2)
