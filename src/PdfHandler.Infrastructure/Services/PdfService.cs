@@ -1,4 +1,3 @@
-using System.Drawing;
 using PDFtoImage;
 using PdfHandler.Infrastructure.Helpers;
 
@@ -18,23 +17,27 @@ public class PdfService
     {
         DebugLogger.Log($"thumbnail: {filePath} page {pageNumber} within {maxWidth}x{maxHeight}");
         // The side that reaches its bound first is set; PDFium scales the other one.
-        return RenderPngAsync(filePath, pageNumber, page => page.Width * maxHeight > page.Height * maxWidth
-            ? new RenderOptions(Width: maxWidth, WithAspectRatio: true)
-            : new RenderOptions(Height: maxHeight, WithAspectRatio: true));
+        return RenderPngAsync(filePath, pageNumber, (pdf, page) =>
+        {
+            var size = Conversion.GetPageSize(pdf, page);
+            return size.Width * maxHeight > size.Height * maxWidth
+                ? new RenderOptions(Width: maxWidth, WithAspectRatio: true)
+                : new RenderOptions(Height: maxHeight, WithAspectRatio: true);
+        });
     }
 
     public Task<byte[]> RenderPageAsync(string filePath, int pageNumber, int dpi)
     {
         DebugLogger.Log($"render: {filePath} page {pageNumber} at {dpi} dpi");
-        return RenderPngAsync(filePath, pageNumber, _ => new RenderOptions(Dpi: dpi));
+        return RenderPngAsync(filePath, pageNumber, (_, _) => new RenderOptions(Dpi: dpi));
     }
 
-    private static async Task<byte[]> RenderPngAsync(string filePath, int pageNumber, Func<SizeF, RenderOptions> options)
+    private static async Task<byte[]> RenderPngAsync(string filePath, int pageNumber, Func<byte[], Index, RenderOptions> options)
     {
         var pdf = await File.ReadAllBytesAsync(filePath).ConfigureAwait(false);
         using var png = new MemoryStream();
         Index page = pageNumber - 1;
-        Conversion.SavePng(png, pdf, page, options: options(Conversion.GetPageSize(pdf, page)));
+        Conversion.SavePng(png, pdf, page, options: options(pdf, page));
         return png.ToArray();
     }
 }
