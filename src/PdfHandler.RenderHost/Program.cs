@@ -17,20 +17,20 @@ internal class Program
         // Diagnostic noise from the shared logger is suppressed here.
         DebugLogger.Suppressed = true;
 
-        // Exit code 2 marks missing startup arguments; all three handles are required.
+        // Exit code 2 marks missing startup arguments; all three arguments are required.
         if (args.Length < 3)
             return 2;
 
-        using var server = new AnonymousPipeClientStream(PipeDirection.In, args[0]);
-        using var client = new AnonymousPipeClientStream(PipeDirection.Out, args[1]);
+        using var requests = new AnonymousPipeClientStream(PipeDirection.In, args[0]);
+        using var responses = new AnonymousPipeClientStream(PipeDirection.Out, args[1]);
 
         // Must run before the first blocking read: if the parent dies without closing its pipe
         // end, the read loop would never return, so the exit event is what ends the process.
-        MonitorParentWatcher(args[2]);
+        WatchParentExit(args[2]);
 
         var pdf = new PdfService();
 
-        while (RenderProtocol.TryReadRequest(server, out var op, out var filePath, out var pageNumber, out var arg1, out var arg2))
+        while (RenderProtocol.TryReadRequest(requests, out var op, out var filePath, out var pageNumber, out var arg1, out var arg2))
         {
             int status;
             byte[] payload;
@@ -48,7 +48,7 @@ internal class Program
             }
 
             // A write failure means the parent end is gone; leaving the loop returns 0.
-            try { RenderProtocol.WriteResponse(client, status, payload); }
+            try { RenderProtocol.WriteResponse(responses, status, payload); }
             catch (IOException) { break; } // parent closed the pipe
         }
 
@@ -68,7 +68,7 @@ internal class Program
         RenderProtocol.EncodeInt32(await pdf.GetPageCountAsync(filePath).ConfigureAwait(false));
 
     /// Exits when the spawning parent process does, including hard kills.
-    internal static void MonitorParentWatcher(string parentProcessId)
+    internal static void WatchParentExit(string parentProcessId)
     {
         // A non-numeric pid skips watching and leaves only pipe closure to end the process.
         if (!int.TryParse(parentProcessId, out var pid))
