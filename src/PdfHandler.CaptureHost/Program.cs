@@ -29,9 +29,9 @@ internal static class Program
             return 2;
         }
 
-        using AnonymousPipeClientStream stdin =
+        using AnonymousPipeClientStream requests =
             new(PipeDirection.In, args[0]);
-        using AnonymousPipeClientStream stdout =
+        using AnonymousPipeClientStream responses =
             new(PipeDirection.Out, args[1]);
 
         // Called before the loop so the process exits when the parent does, even while blocked
@@ -62,7 +62,7 @@ internal static class Program
         try
         {
             while (CaptureProtocol.TryReadRequest(
-                stdin, out CaptureOp op,
+                requests, out CaptureOp op,
                 out byte[] payload, out int flags))
             {
                 byte[] body;
@@ -99,7 +99,7 @@ internal static class Program
                 {
                     // The status and body are written only after the try block, so each request
                     // gets exactly one response.
-                    CaptureProtocol.WriteResponse(stdout, status, body);
+                    CaptureProtocol.WriteResponse(responses, status, body);
                 }
                 catch (IOException)
                 {
