@@ -187,12 +187,12 @@ internal static class Program
         using MemoryStream stream = new(pngBytes);
         using System.Drawing.Bitmap bitmap = new(stream);
         // A null result from DecodeMultiple is treated as no hits.
-        Result[] results = reader.DecodeMultiple(bitmap) ?? System.Array.Empty<Result>();
+        Result[] results = reader.DecodeMultiple(bitmap) ?? Array.Empty<Result>();
         var payload = new
         {
             hits = results
                 .Where(r => r != null && !string.IsNullOrWhiteSpace(r.Text))
-                .Select(r => new { text = r.Text!, format = r.BarcodeFormat.ToString() })
+                .Select(r => new { text = r.Text, format = r.BarcodeFormat.ToString() })
                 .ToList()
         };
         return JsonSerializer.SerializeToUtf8Bytes(payload);
@@ -220,8 +220,8 @@ internal static class Program
         var payload = new
         {
             hits = string.IsNullOrWhiteSpace(text)
-                ? System.Array.Empty<object>()
-                : new object[] { new { text = text, format = "OCR" } }
+                ? Array.Empty<object>()
+                : new object[] { new { text, format = "OCR" } }
         };
         return JsonSerializer.SerializeToUtf8Bytes(payload);
     }
